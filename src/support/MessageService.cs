@@ -1,5 +1,5 @@
 using D3.Client;
-using FiskalizujDll.Process;
+using static FiskalizujDll.Process;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -23,13 +23,12 @@ namespace FiskalizujEXE.support
             var responseSb = "";
 
             Format responseFormat;
-            // An unset format defaults to "TXT". Enum.TryParse is case-sensitive here, so "TXT"
-            // may not match the lowercase members. When parsing fails the result is
-            // default(Format), and if that matches no case the response stays empty.
+            // An unset format defaults to "TXT". Enum.TryParse is case-sensitive here, so a value
+            // that is not a member's upper-case name gives default(Format), which is CSV.
             Enum.TryParse<Format>(Program.config.ResponseFormat == null ? "TXT" : Program.config.ResponseFormat, out responseFormat);
             switch (responseFormat)
             {
-                case Format.json:
+                case Format.JSON:
                     var result = new JObject { { "status", "error" }, { "reason", reason } };
                     if (!String.IsNullOrEmpty(details))
                     {
@@ -38,7 +37,7 @@ namespace FiskalizujEXE.support
 
                     responseSb = result.ToString();
                     break;
-                case Format.txt:
+                case Format.TXT:
                     responseSb = "status;error" + Environment.NewLine;
                     responseSb += "reason;" + reason;
 
@@ -47,7 +46,7 @@ namespace FiskalizujEXE.support
                         responseSb += Environment.NewLine + "details;" + details;
                     }
                     break;
-                case Format.csv:
+                case Format.CSV:
                     if (!String.IsNullOrEmpty(details))
                     {
                         // The details column is added to the CSV header only when details exist,
