@@ -12,8 +12,8 @@ namespace FiskalizujEXE.support
     public static class MessageService
     {
         /// <summary>
-        /// Any error forces both console and file output, whatever was configured. CreateResponse
-        /// then exits the process with code 1.
+        /// Any error forces both console and file output, whatever was configured, and then exits
+        /// the process with code 1.
         /// </summary>
         public static void GenerateErrorResponse(string reason, string details = null)
         {
@@ -63,6 +63,7 @@ namespace FiskalizujEXE.support
             }
 
             CreateResponse(responseSb, true, true);
+            Environment.Exit(1);
         }
 
         /// <summary>
@@ -129,12 +130,10 @@ namespace FiskalizujEXE.support
 
             }
 
-            // This is reached only when saving to a file. Console output here always ends the
-            // process with code 1, because this path is taken by error responses.
+            // This is reached only when saving to a file; /console and errors also print it.
             if (Program.config.WriteToConsole)
             {
                 Console.WriteLine(Program.sb);
-                Environment.Exit(1);
             }
             return;
         }
