@@ -18,6 +18,9 @@ namespace FiskalizujEXE
             Process.SetUrlRpc(config.ServerJsonRpcUrl,
                 string.IsNullOrEmpty(config.AuthCookiePath) ? "" : config.AuthCookiePath);
 
+            // Keeps the device session that `register` logs in, in the folder of the cookie path.
+            CookieStore.Instance = new CookieStore(FileManager.CheckAndCreateDirectory(config.AuthCookiePath));
+
             // Parsing the arguments also dispatches and runs the whole request.
             cmdArgs = new CmdArgs(args);
         }

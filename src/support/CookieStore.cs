@@ -192,9 +192,7 @@ namespace FiskalizujEXE.support
         /// </summary>
         public static void generateCookie()
         {
-            // This URL joins domain, directory and "/json.rpc" as given, without the slash
-            // handling Init uses for ServerJsonRpcUrl.
-            Program.JsonRpcClient = new D3.Client.JsonRpcClient(Program.config.ServerDomain + Program.config.ServerDirectory + "/json.rpc");
+            Program.JsonRpcClient = new D3.Client.JsonRpcClient(Program.config.ServerJsonRpcUrl);
 
             try
             {
@@ -222,6 +220,7 @@ namespace FiskalizujEXE.support
                     LastRequest = DateTime.UtcNow,
                     Cookie = Program.JsonRpcClient[SessionCookieName]
                 };
+                Instance.SetDeviceSessionCookie(cookieInfo);
             }
             catch (Exception e)
             {

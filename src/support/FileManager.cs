@@ -33,9 +33,10 @@ namespace FiskalizujEXE.support
                     fullPath = Path.GetFullPath(path);
                 }
 
-                // Forward slashes are normalised first so the directory cut below also finds the
-                // last separator in paths like "out/resp.txt".
-                fullPath = fullPath.Replace('/', Path.DirectorySeparatorChar);
+                // Both kinds of slash are normalised to this system's separator first so the
+                // directory cut below also finds the last separator in paths like "out/resp.txt",
+                // or "/home/u\out\resp.txt" under Mono.
+                fullPath = fullPath.Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar);
 
                 // Everything before the last separator is treated as the directory, so
                 // "C:\out\resp.txt" gives "C:\out". A path with no separator makes LastIndexOf
