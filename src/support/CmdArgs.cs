@@ -52,6 +52,9 @@ namespace FiskalizujEXE.support
                         // For example, "invoice-sum" becomes "invoicesum", which is the spelling
                         // getTypeOfRequest expects.
                         demandType = args[0].ToLower().Replace("-", "");
+                        // Without a mode the usage message is the answer, as with no arguments.
+                        if (args.Length < 2)
+                            MessageService.GenerateErrorResponse(Const.InvalidArgMessage);
                         // Upper-cased so that "prod" maps to PROD. Any other value falls back to
                         // TEST in getMode.
                         mode = args[1].ToUpper();
