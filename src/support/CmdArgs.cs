@@ -315,7 +315,7 @@ namespace FiskalizujEXE.support
                     else
                     {
                         MessageService.GenerateErrorResponse(
-                            "Dl;ERROR; Given Path for RF is not valid : " + validDir);
+                            "Dl;ERROR; Given Path for RF is not valid : " + p.Split('#')[1].Trim());
                         return;
                     }
                 }

@@ -170,7 +170,7 @@ namespace FiskalizujEXE.support
                 config.ServerJsonRpcUrl = config.ServerDomain;
                 if (!config.ServerDomain.EndsWith("/", StringComparison.Ordinal))
                     config.ServerJsonRpcUrl += "/";
-                config.ServerJsonRpcUrl += Get("Directory", "").Replace("/", "");
+                config.ServerJsonRpcUrl += Get("Directory", "").Trim('/');
 
                 if (!string.IsNullOrEmpty(config.ServerJsonRpcUrl) &&
                     !config.ServerJsonRpcUrl.EndsWith("/", StringComparison.Ordinal))

@@ -136,7 +136,7 @@ namespace FiskalizujEXE.support
             // The file to remove is found from the info's IsInteractive flag, not from the key it
             // was loaded under.
             string type = info.IsInteractive ? "interactive" : "device";
-            string account = Path.Combine(_dir, type + ".cookie");
+            string account = _dir == null ? null : Path.Combine(_dir, type + ".cookie");
                     
             lock (_lock)
             {
@@ -156,7 +156,7 @@ namespace FiskalizujEXE.support
             }
 
             string type = info.IsInteractive ? "interactive" : "device";
-            string account = Path.Combine(_dir, type + ".cookie");
+            string account = _dir == null ? null : Path.Combine(_dir, type + ".cookie");
 
             lock (_lock)
             {

@@ -127,14 +127,13 @@ namespace FiskalizujEXE.support
                         return;
                     }
 
+                    // Invalid base64 throws here, before the file is created.
+                    byte[] fileContent = Convert.FromBase64String(qrCodeBase64);
                     using (FileStream fs = new FileStream(qrFilePath,
                        FileMode.Create))
                     {
                         // Set the stream position to the beginning of the file.
                         fs.Position = 0;
-                        // Invalid base64 throws here after the file has already been created,
-                        // which leaves an empty file behind.
-                        byte[] fileContent = Convert.FromBase64String(qrCodeBase64);
                         fs.Write(fileContent, 0, fileContent.Length);
                         fs.Flush();
                     }
