@@ -176,7 +176,7 @@ namespace FiskalizujEXE.support
                             if (File.Exists(filePath))
                             {
                                 string[] allLines = File.ReadAllLines(filePath);
-                                var response = new StringBuilder();
+                                var content = new StringBuilder();
 
                                 foreach (string s in allLines)
                                 {
@@ -189,22 +189,22 @@ namespace FiskalizujEXE.support
                                         {
                                             // Everything after the first "//" is cut, even inside
                                             // a value, and the rest is trimmed.
-                                            response.Append(s.Substring(0, s.IndexOf("//")).Trim());
-                                            response.Append(Environment.NewLine);
+                                            content.Append(s.Substring(0, s.IndexOf("//")).Trim());
+                                            content.Append(Environment.NewLine);
                                         }
                                         else
                                         {
                                             // Lines without a comment are kept as they are,
                                             // surrounding whitespace included.
-                                            response.Append(s);
-                                            response.Append(Environment.NewLine);
+                                            content.Append(s);
+                                            content.Append(Environment.NewLine);
                                         }
                                     }
                                 }
 
                                 // The file content becomes the payload, the same slot that S#
                                 // fills.
-                                optParam = response.ToString();
+                                optParam = content.ToString();
                             }
                             else
                             {

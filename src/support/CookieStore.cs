@@ -39,10 +39,10 @@ namespace FiskalizujEXE.support
             {
                 // Every *.cookie file loads under its own base name. A file that is not valid JSON
                 // makes the constructor throw.
-                foreach (string account in System.IO.Directory.GetFiles(_dir, "*.cookie"))
+                foreach (string cookieFile in System.IO.Directory.GetFiles(_dir, "*.cookie"))
                 {
                     // Retrieve cookie information from the serialization file.
-                    JObject jo = JObject.Parse(File.ReadAllText(account));
+                    JObject jo = JObject.Parse(File.ReadAllText(cookieFile));
                     var name = (string)jo["name"];
                     var value = (string)jo["value"];
                     var path = (string)jo["path"];
@@ -52,7 +52,7 @@ namespace FiskalizujEXE.support
                     var lastRequest = (DateTime?)jo["last-request"];
                     var title = (string)jo["organization.title"];
                     
-                    string type = Path.GetFileNameWithoutExtension(account).Trim().ToLowerInvariant();
+                    string type = Path.GetFileNameWithoutExtension(cookieFile).Trim().ToLowerInvariant();
                     bool isInteractive = string.Equals(type, "interactive");
                     var cookieInfo = new CookieInfo
                     {
@@ -136,13 +136,13 @@ namespace FiskalizujEXE.support
             // The file to remove is found from the info's IsInteractive flag, not from the key it
             // was loaded under.
             string type = info.IsInteractive ? "interactive" : "device";
-            string account = _dir == null ? null : Path.Combine(_dir, type + ".cookie");
+            string cookieFile = _dir == null ? null : Path.Combine(_dir, type + ".cookie");
                     
             lock (_lock)
             {
                 _cookiesByName.Remove(type);
-                if (deletePhysically && File.Exists(account))
-                    File.Delete(account);
+                if (deletePhysically && File.Exists(cookieFile))
+                    File.Delete(cookieFile);
             }
         }
 
@@ -156,7 +156,7 @@ namespace FiskalizujEXE.support
             }
 
             string type = info.IsInteractive ? "interactive" : "device";
-            string account = _dir == null ? null : Path.Combine(_dir, type + ".cookie");
+            string cookieFile = _dir == null ? null : Path.Combine(_dir, type + ".cookie");
 
             lock (_lock)
             {
@@ -180,7 +180,7 @@ namespace FiskalizujEXE.support
                     if (info.LastRequest != null)
                         jo["last-request"] = info.LastRequest?.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
 
-                    File.WriteAllText(account, jo.ToString(Formatting.Indented));
+                    File.WriteAllText(cookieFile, jo.ToString(Formatting.Indented));
                 }
             }
         }

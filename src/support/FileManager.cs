@@ -13,10 +13,10 @@ namespace FiskalizujEXE.support
     {
         public static bool CheckIfConfigExists()
         {
-            var thisFilePath = Assembly.GetEntryAssembly();
+            var entryAssembly = Assembly.GetEntryAssembly();
             // The config file is looked for beside the entry assembly. When there is no managed
             // entry assembly this returns false instead of throwing.
-            return thisFilePath != null && File.Exists(thisFilePath.Location + ".config");
+            return entryAssembly != null && File.Exists(entryAssembly.Location + ".config");
         }
 
         public static string CheckAndCreateDirectory(string path)

@@ -20,7 +20,7 @@ namespace FiskalizujEXE.support
             Program.config.WriteToConsole = true;
             Program.config.SaveToFile = true;
 
-            var responseSb = "";
+            var response = "";
 
             Format responseFormat;
             // An unset format defaults to "TXT". Enum.TryParse is case-sensitive here, so a value
@@ -35,15 +35,15 @@ namespace FiskalizujEXE.support
                         result["details"] = details;
                     }
 
-                    responseSb = result.ToString();
+                    response = result.ToString();
                     break;
                 case Format.TXT:
-                    responseSb = "status;error" + Environment.NewLine;
-                    responseSb += "reason;" + reason;
+                    response = "status;error" + Environment.NewLine;
+                    response += "reason;" + reason;
 
                     if (!String.IsNullOrEmpty(details))
                     {
-                        responseSb += Environment.NewLine + "details;" + details;
+                        response += Environment.NewLine + "details;" + details;
                     }
                     break;
                 case Format.CSV:
@@ -51,18 +51,18 @@ namespace FiskalizujEXE.support
                     {
                         // The details column is added to the CSV header only when details exist,
                         // so the header and value rows always have the same column count.
-                        responseSb = "status;reason;details" + Environment.NewLine;
-                        responseSb += "error;" + reason + ";" + details;
+                        response = "status;reason;details" + Environment.NewLine;
+                        response += "error;" + reason + ";" + details;
                     }
                     else
                     {
-                        responseSb = "status;reason" + Environment.NewLine;
-                        responseSb += "error;" + reason;
+                        response = "status;reason" + Environment.NewLine;
+                        response += "error;" + reason;
                     }
                     break;
             }
 
-            CreateResponse(responseSb, true, true);
+            CreateResponse(response, true, true);
             Environment.Exit(1);
         }
 
