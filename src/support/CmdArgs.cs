@@ -91,9 +91,8 @@ namespace FiskalizujEXE.support
                             Program.JsonRpcClient =
                                 new D3.Client.JsonRpcClient(Program.config.ServerJsonRpcUrl);
                             JObject obj = new JObject();
-                            JToken token;
                             obj.Add("id", "fiskalizuj");
-                            token = MessageService.SendJsonRpcRequest("AutoUpdate.GetVersion", obj);
+                            JToken token = MessageService.SendJsonRpcRequest("AutoUpdate.GetVersion", obj);
 
                             // A null token means the reply could not be read. It is reported as an
                             // error line rather than thrown.

@@ -1,4 +1,3 @@
-using D3.Client;
 using static FiskalizujDll.Process;
 using Newtonsoft.Json.Linq;
 using System;
@@ -72,13 +71,9 @@ namespace FiskalizujEXE.support
         /// </summary>
         public static void CreateResponse(string resultBasic = null, bool applyEncoding = false, bool overwriteResponseFile = true)
         {
-            string result = null;
-
-            result = resultBasic;
-
-            if (!String.IsNullOrEmpty(result))
+            if (!String.IsNullOrEmpty(resultBasic))
             {
-                Program.sb.Append(result);
+                Program.sb.Append(resultBasic);
             }
 
             // When output is console-only, the buffer is printed and then cleared so the next
@@ -155,10 +150,7 @@ namespace FiskalizujEXE.support
                
             // result collects the serialised request but is never returned or written.
             WriteJsonResult(result, jsonRequestObject);
-            JsonRpcClient c = Program.JsonRpcClient;
-            JToken output = c.CallSingle(jsonRequestObject);
-
-            return output;
+            return Program.JsonRpcClient.CallSingle(jsonRequestObject);
         }
         #endregion
 
